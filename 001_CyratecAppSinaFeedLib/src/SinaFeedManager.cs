@@ -9,6 +9,7 @@ using System.Web;
 
 using Rss;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace Cyratec.App.SinaFeed.Lib
 {
@@ -44,15 +45,16 @@ namespace Cyratec.App.SinaFeed.Lib
                     String dbDir = String.Empty;
 
                     // Outside a web request there is no HttpContext, so the app base directory is
-                    // used instead. Both paths end in a separator, which the "db\\" suffix relies
-                    // on.
+                    // used instead. Both paths must end in a separator, which the "db\\" suffix
+                    // relies on; an AppDomain's base may lack it (one made by a test runner under
+                    // Mono), so it is added there.
                     if (HttpContext.Current != null)
                     {
                         dbDir = HttpContext.Current.Server.MapPath("~/");
                     }
                     else
                     {
-                        dbDir = AppDomain.CurrentDomain.BaseDirectory;
+                        dbDir = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                     }
                     String con = String.Format("Provider=Microsoft.Jet.OLEDB.4.0;Data source={0}db\\SinaFeed.mdb", dbDir);
 
@@ -352,6 +354,37 @@ namespace Cyratec.App.SinaFeed.Lib
         #endregion
 
         #region public method
+        /// <summary>
+        /// 抓取用户的微博，并存储尚未存储的微博
+        /// </summary>
+        public void GetSinaTweets()
+        {
+            JObject json = JObject.Parse(GetServerJson(SinaServiceUrl));
+            int count = 0;
+            foreach (JToken mblog in json["result"])
+            {
+                if (IsMblogExists((String)mblog["mblogid"])) continue;
+                int mblogId = StoreMblog((String)mblog["mblogid"], (String)mblog["uid"], (int)mblog["time"], (String)mblog["strtime"],
+                    (String)mblog["source"], (int)mblog["rtnum"], (int)mblog["cmtnum"], DateTime.Now);
+                JToken content = mblog["content"];
+                int contentId = StoreMblogContent(mblogId, (String)content["text"], (String)content["pic"]);
+                foreach (JProperty at in content["at"])
+                    StoreMblogAt(contentId, at.Name, (String)at.Value);
+                JToken rt = mblog["rt"];
+                if (rt != null)
+                {
+                    String rtreason = (String)rt["rtreason"];
+                    /// 去掉转发理由中再次引用的 //@ 之后的内容
+                    int quotation = rtreason.IndexOf("//@");
+                    if (RemoveQuotaion && quotation >= 0) rtreason = rtreason.Substring(0, quotation).Trim();
+                    StoreRt((int)rt["rootuid"], (String)rt["rootid"], (int)rt["fromuid"], (String)rt["rtnick"], (String)rt["rturl"],
+                        rtreason, (int)rt["rootrtnum"], mblogId);
+                }
+                count++;
+            }
+            CreateLog((int)json["errno"], (String)json["errmsg"], count, DateTime.Now);
+        }
+
         /// <summary>
         /// 爬取数据，并生成RSS
         /// </summary>
