@@ -51,8 +51,7 @@ namespace Rss
                             writer.WriteAttributeString("type", item.Enclosure.Type);
                             writer.WriteEndElement();
                         }
-                        if (item.Guid != null)
-                            WriteElement(writer, "guid", item.Guid.Name);
+                        WriteElement(writer, "guid", item.Guid.Name);
                         WriteElement(writer, "pubDate", item.PubDate);
                         writer.WriteEndElement();
                     }
@@ -70,12 +69,9 @@ namespace Rss
 
         private static void WriteElement(XmlWriter writer, String name, Object value)
         {
+            // RFC 822; a date without a kind is taken as UTC already
             if (value is DateTime date)
-            {
-                if (date == DateTime.MinValue) return;
-                // RFC 822; a date without a kind is taken as UTC already
                 value = (date.Kind == DateTimeKind.Local ? date.ToUniversalTime() : date).ToString("r", CultureInfo.InvariantCulture);
-            }
             if (value != null)
                 writer.WriteElementString(name, value.ToString());
         }
