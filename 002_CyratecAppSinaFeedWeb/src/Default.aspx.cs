@@ -102,6 +102,24 @@ namespace Cyratec.App.SinaFeed.Web
             }
         }
 
+        protected string AdminAuthCode
+        {
+            get
+            {
+                var qAdminAuthCode = Request.QueryString["AdminAuthCode"];
+                return qAdminAuthCode == null ? "" : (string)qAdminAuthCode;
+            }
+        }
+
+        protected string AdminAuthCodeConfig
+        {
+            get
+            {
+                var sAdminAuthCodeConfig = ConfigurationManager.AppSettings["AdminAuthCodeConfig"];
+                return sAdminAuthCodeConfig == null ? "" : (string)sAdminAuthCodeConfig;
+            }
+        }
+
         protected string AllowedUserIds
         {
             get
@@ -201,6 +219,10 @@ namespace Cyratec.App.SinaFeed.Web
                 if (!aAllowedUserIds.Contains(SinaUserId))
                     throw new Exception(String.Format("The Sina id {0} is not allowed!", SinaUserId));
             }
+
+            // Emptying the database is for the administrator alone, never for a feed's readers.
+            if (CleanDB && (AdminAuthCodeConfig == String.Empty || AdminAuthCode != AdminAuthCodeConfig))
+                throw new Exception("CleanDB Authentication Failed!");
         }
     }
 }
