@@ -359,7 +359,10 @@ namespace Cyratec.App.SinaFeed.Lib
         /// </summary>
         public void GetSinaTweets()
         {
-            JObject json = JObject.Parse(GetServerJson(SinaServiceUrl));
+            String reply = GetServerJson(SinaServiceUrl);
+            // A timed-out fetch gives an empty reply: nothing new is stored.
+            if (reply == "") return;
+            JObject json = JObject.Parse(reply);
             int count = 0;
             foreach (JToken mblog in json["result"])
             {
@@ -597,10 +600,11 @@ namespace Cyratec.App.SinaFeed.Lib
                 request.Proxy = p;
             }
 
+            HttpWebResponse response = null;
             try
             {
                 /// 取得服务器响应结果
-                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+                response = (HttpWebResponse)request.GetResponse();
                 /// 获取服务器编码格式
                 System.Text.Encoding encoding = System.Text.Encoding.GetEncoding("UTF-8");
                 /// 创建读取流
@@ -615,7 +619,7 @@ namespace Cyratec.App.SinaFeed.Lib
                 response.Close();
                 return result;
             }
-            catch (TimeoutException)
+            catch (WebException e) when (e.Status == WebExceptionStatus.Timeout)
             {
                 /// 连接超时
                 return "";
@@ -623,6 +627,10 @@ namespace Cyratec.App.SinaFeed.Lib
             catch (Exception)
             {
                 throw;
+            }
+            finally
+            {
+                if (response != null) response.Close();
             }
         }
 
