@@ -13,12 +13,11 @@ test)
     packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
     mono "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" tests/bin/Release/net48/Cyratec.App.SinaFeed.Tests.dll ;;
 start)
-    web=$PWD/002_CyratecAppSinaFeedWeb
     trap 'kill $(jobs -p) 2>/dev/null' EXIT
     trap 'exit 130' INT TERM
     python3 stubs/sina/sina.py 8931 &
-    fastcgi-mono-server4 /applications=/:"$web/src/" /socket=tcp:127.0.0.1:9000 &
-    nginx -e stderr -p "$web/" -c nginx.conf -g 'daemon off;' &
+    fastcgi-mono-server4 /applications=/:"$PWD/Cyratec.App.SinaFeed.Web/" /socket=tcp:127.0.0.1:9000 &
+    nginx -e stderr -p "$PWD/" -c nginx.conf -g 'daemon off;' &
     echo "Feed: http://127.0.0.1:8080/Default.aspx?SinaUserId=1700000001"
     wait ;;
 *)
