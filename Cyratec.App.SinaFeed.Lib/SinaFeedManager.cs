@@ -56,9 +56,7 @@ namespace Cyratec.App.SinaFeed.Lib
                     {
                         dbDir = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                     }
-                    String con = String.Format("Provider=Microsoft.Jet.OLEDB.4.0;Data source={0}db\\SinaFeed.mdb", dbDir);
-
-                    return con;
+                    return String.Format("Provider=Microsoft.Jet.OLEDB.4.0;Data source={0}db\\SinaFeed.mdb", dbDir);
                 }
                 return (String)o;
             }
@@ -455,7 +453,7 @@ namespace Cyratec.App.SinaFeed.Lib
                 int mainMblogId = (int)row["b.Id"];
                 // This is the MblogContent row id, and GetRtUserName looks up MblogAt by
                 // ContentId, so it must stay the content id and not the Mblog id.
-                int rootUid = (int)row["c.Id"];
+                int contentId = (int)row["c.Id"];
                 String cText = String.Empty;
                 DataTable rtTable = GetRtByMblogId(mainMblogId);
                 if (rtTable.Rows.Count > 0)
@@ -465,8 +463,7 @@ namespace Cyratec.App.SinaFeed.Lib
                     cText = rtTable.Rows[0]["Rtreason"].ToString();
                     if (AttachOriginalMblogToRT)
                     {
-                        String rootUserName = String.Empty;
-                        rootUserName = GetRtUserName(rootUid);
+                        String rootUserName = GetRtUserName(contentId);
                         // The name from MblogAt is preferred; the stored Rtnick is the fallback
                         // when no MblogAt row exists for the content.
                         if (string.IsNullOrEmpty(rootUserName)) rootUserName = rtTable.Rows[0]["Rtnick"].ToString();
@@ -524,9 +521,9 @@ namespace Cyratec.App.SinaFeed.Lib
 
                 /// guid，这个值必须是全站唯一的
                 String guid = RssBaseGuid + row["b.Mblogid"].ToString().Replace("\"","");
-                RssGuid guid1 = new RssGuid();
-                guid1.Name = guid;
-                rssItem.Guid = guid1;
+                RssGuid rssGuid = new RssGuid();
+                rssGuid.Name = guid;
+                rssItem.Guid = rssGuid;
                 rssItem.Link = new Uri(guid);
                 ///填写RSS Item元素信息
 
@@ -688,8 +685,7 @@ namespace Cyratec.App.SinaFeed.Lib
                 // @@IDENTITY is scoped to the connection, so it has to run on the same connection
                 // as the INSERT; passing the connection string instead would open a new connection
                 // and lose the id.
-                Int32 ret = (Int32)OleDbHelper.ExecuteScalar(con, CommandType.Text, sql2);
-                return ret;
+                return (Int32)OleDbHelper.ExecuteScalar(con, CommandType.Text, sql2);
             }
         }
 
@@ -714,8 +710,7 @@ namespace Cyratec.App.SinaFeed.Lib
                     });
                 // Must share the connection with the INSERT above so @@IDENTITY returns this
                 // content row's id.
-                Int32 ret = (Int32)OleDbHelper.ExecuteScalar(con, CommandType.Text, sql2);
-                return ret;
+                return (Int32)OleDbHelper.ExecuteScalar(con, CommandType.Text, sql2);
             }
         }
 
@@ -733,8 +728,7 @@ namespace Cyratec.App.SinaFeed.Lib
                     });
                 // Must share the connection with the INSERT above so @@IDENTITY returns this row's
                 // id.
-                Int32 ret = (Int32)OleDbHelper.ExecuteScalar(con, CommandType.Text, sql2);
-                return ret;
+                return (Int32)OleDbHelper.ExecuteScalar(con, CommandType.Text, sql2);
             }
         }
         protected Int32 StoreRt(int rootuid, String rootid, int fromuid, String rtnick, String rturl, String rtreason, int rootrtnum, int mblogId)
@@ -756,8 +750,7 @@ namespace Cyratec.App.SinaFeed.Lib
                     });
                 // Must share the connection with the INSERT above so @@IDENTITY returns this row's
                 // id.
-                Int32 ret = (Int32)OleDbHelper.ExecuteScalar(con, CommandType.Text, sql2);
-                return ret;
+                return (Int32)OleDbHelper.ExecuteScalar(con, CommandType.Text, sql2);
             }
         }
         protected DataTable GetRtByMblogId(int mblogid)
