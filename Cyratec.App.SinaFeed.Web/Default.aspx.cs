@@ -15,7 +15,7 @@ namespace Cyratec.App.SinaFeed.Web
             get
             {
                 var cleanDB = Request.QueryString["CleanDB"];
-                return (cleanDB != null) && (((string)cleanDB).ToLower() == "true");
+                return (cleanDB != null) && (cleanDB.ToLower() == "true");
             }
         }
 
@@ -26,7 +26,7 @@ namespace Cyratec.App.SinaFeed.Web
                 var sinaUserId = Request.QueryString["SinaUserId"];
                 if (sinaUserId == null)
                     throw new Exception("SinaUserId is a must!");
-                return (string)sinaUserId;
+                return sinaUserId;
             }
         }
 
@@ -35,7 +35,7 @@ namespace Cyratec.App.SinaFeed.Web
             get
             {
                 var tweetEncoding = Request.QueryString["Encoding"];
-                return tweetEncoding == null ? "UTF-8" : (string)tweetEncoding;
+                return tweetEncoding == null ? "UTF-8" : tweetEncoding;
             }
         }
 
@@ -44,7 +44,7 @@ namespace Cyratec.App.SinaFeed.Web
             get
             {
                 var useOriginalImage = Request.QueryString["UseOriginalImage"];
-                return useOriginalImage == null || bool.Parse((string)useOriginalImage);
+                return useOriginalImage == null || bool.Parse(useOriginalImage);
             }
         }
 
@@ -53,7 +53,7 @@ namespace Cyratec.App.SinaFeed.Web
             get
             {
                 var useFullTitle = Request.QueryString["UseFullTitle"];
-                return useFullTitle == null || bool.Parse((string)useFullTitle);
+                return useFullTitle == null || bool.Parse(useFullTitle);
             }
         }
 
@@ -62,7 +62,7 @@ namespace Cyratec.App.SinaFeed.Web
             get
             {
                 var removeQuotation = Request.QueryString["RemoveQuotation"];
-                return removeQuotation == null || bool.Parse((string)removeQuotation);
+                return removeQuotation == null || bool.Parse(removeQuotation);
             }
         }
 
@@ -71,7 +71,7 @@ namespace Cyratec.App.SinaFeed.Web
             get
             {
                 var titleMaxLength = Request.QueryString["TitleMaxLength"];
-                return titleMaxLength == null ? 140 : int.Parse((string)titleMaxLength);
+                return titleMaxLength == null ? 140 : int.Parse(titleMaxLength);
             }
         }
 
@@ -80,7 +80,7 @@ namespace Cyratec.App.SinaFeed.Web
             get
             {
                 var rssMaxItemCount = Request.QueryString["RssMaxItemCount"];
-                return rssMaxItemCount == null ? 100 : Int32.Parse((string)rssMaxItemCount);
+                return rssMaxItemCount == null ? 100 : Int32.Parse(rssMaxItemCount);
             }
         }
 
@@ -89,7 +89,7 @@ namespace Cyratec.App.SinaFeed.Web
             get
             {
                 var qAuthCode = Request.QueryString["AuthCode"];
-                return qAuthCode == null ? "" : (string)qAuthCode;
+                return qAuthCode == null ? "" : qAuthCode;
             }
         }
 
@@ -98,7 +98,7 @@ namespace Cyratec.App.SinaFeed.Web
             get
             {
                 var sAuthCodeConfig = ConfigurationManager.AppSettings["AuthCodeConfig"];
-                return sAuthCodeConfig == null ? "" : (string)sAuthCodeConfig;
+                return sAuthCodeConfig == null ? "" : sAuthCodeConfig;
             }
         }
 
@@ -107,7 +107,7 @@ namespace Cyratec.App.SinaFeed.Web
             get
             {
                 var qAdminAuthCode = Request.QueryString["AdminAuthCode"];
-                return qAdminAuthCode == null ? "" : (string)qAdminAuthCode;
+                return qAdminAuthCode == null ? "" : qAdminAuthCode;
             }
         }
 
@@ -116,7 +116,7 @@ namespace Cyratec.App.SinaFeed.Web
             get
             {
                 var sAdminAuthCodeConfig = ConfigurationManager.AppSettings["AdminAuthCodeConfig"];
-                return sAdminAuthCodeConfig == null ? "" : (string)sAdminAuthCodeConfig;
+                return sAdminAuthCodeConfig == null ? "" : sAdminAuthCodeConfig;
             }
         }
 
@@ -125,7 +125,7 @@ namespace Cyratec.App.SinaFeed.Web
             get
             {
                 var sAllowedUserIds = ConfigurationManager.AppSettings["AllowedUserIds"];
-                return sAllowedUserIds == null ? "" : (string)sAllowedUserIds;
+                return sAllowedUserIds == null ? "" : sAllowedUserIds;
             }
         }
 
@@ -134,7 +134,7 @@ namespace Cyratec.App.SinaFeed.Web
             get
             {
                 var attachImageToEnclosure = Request.QueryString["AttachImageToEnclosure"];
-                return attachImageToEnclosure == null || bool.Parse((string)attachImageToEnclosure);
+                return attachImageToEnclosure == null || bool.Parse(attachImageToEnclosure);
             }
         }
 
@@ -143,7 +143,7 @@ namespace Cyratec.App.SinaFeed.Web
             get
             {
                 var attachImageToTitle = Request.QueryString["AttachImageToTitle"];
-                return attachImageToTitle != null && bool.Parse((string)attachImageToTitle);
+                return attachImageToTitle != null && bool.Parse(attachImageToTitle);
             }
         }
 
@@ -152,7 +152,7 @@ namespace Cyratec.App.SinaFeed.Web
             get
             {
                 var attachImageToDescription = Request.QueryString["AttachImageToDescription"];
-                return attachImageToDescription != null && bool.Parse((string)attachImageToDescription);
+                return attachImageToDescription != null && bool.Parse(attachImageToDescription);
             }
         }
 
@@ -161,7 +161,7 @@ namespace Cyratec.App.SinaFeed.Web
             get
             {
                 var attachOriginalMblogToRT = Request.QueryString["AttachOriginalMblogToRT"];
-                return attachOriginalMblogToRT == null || bool.Parse((string)attachOriginalMblogToRT);
+                return attachOriginalMblogToRT == null || bool.Parse(attachOriginalMblogToRT);
             }
         }
 
